@@ -30,7 +30,7 @@ public class InspectTests {
     [Fact]
     public void TagnamesWritesEveryTagsIndexClassAndName() {
         var path = Path.Combine(Run.Temp(), "tags.json");
-        Assert.Equal($"8 tags -> {path}\n", M("--tagnames", path));
+        Assert.Equal($"10 tags -> {path}\n", M("--tagnames", path));
         var tags = JsonNode.Parse(File.ReadAllText(path))!.AsArray();
         Assert.Equal("{\"index\":6,\"class\":\"hlmt\",\"name\":\"objects\\\\characters\\\\marine\\\\marine\"}", tags[6]!.ToJsonString());
     }

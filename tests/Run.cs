@@ -33,4 +33,10 @@ static class Run {
     });
 
     public static void Word(byte[] data, int at, int value) => BitConverter.TryWriteBytes(data.AsSpan(at), value);
+
+    // Width and height from a PNG's header.
+    public static (int, int) PngSize(string path) {
+        var b = File.ReadAllBytes(path);
+        return (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(16)), System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(b.AsSpan(20)));
+    }
 }
