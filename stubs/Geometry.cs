@@ -71,7 +71,7 @@ namespace Reclaimer.Geometry {
         public List<TextureMapping> TextureMappings = [];
     }
 
-    public enum ChannelMask { Default, Red, Green, Blue, Alpha }
+    public enum ChannelMask { Default }
 
     public class TextureMapping {
         public string Usage;
