@@ -13,7 +13,8 @@ public class ExportTests {
 
     [Fact]
     public void ModelExportWritesObjRegionsAndMarkers() {
-        var obj = File.ReadAllLines(Export("--uv"));
+        var path = Export("--uv");
+        var obj = File.ReadAllLines(path);
         // positions scaled to their bounds, texture coordinates to theirs, one group per region, permutation and material
         Assert.Equal(["v -2 -1 0", "v 2 -1 0", "v 2 1 0", "v -2 1 1", "vn 0 0 1"], obj[..5]);
         Assert.Equal(["vt 0 0", "vt 2 0", "vt 2 2", "vt 0 2", "g hull|0|base|shaders\\hull", "f 1/1/1 2/2/2 3/3/3", "f 1/1/1 3/3/3 4/4/4", "v -2 -1 2"], obj[8..16]);
@@ -22,8 +23,8 @@ public class ExportTests {
         Assert.Equal(5, obj.Count(l => l.StartsWith("f ")));
         // instance group 35 is bit 3 of the second mask
         Assert.Equal("[{\"name\":\"hull\",\"perms\":[\"base\",\"armored\"]},{\"name\":\"turret\",\"perms\":[\"base\"],\"owners\":[[\"hull\\\\armored\"]]}]",
-            File.ReadAllText(Export() + ".regions.json"));
-        var marker = JsonNode.Parse(File.ReadAllText(Export() + ".markers.json"))![0]!;
+            File.ReadAllText(path + ".regions.json"));
+        var marker = JsonNode.Parse(File.ReadAllText(path + ".markers.json"))![0]!;
         Assert.Equal("driver", (string)marker["name"]!);
         Assert.Equal("[1,0,2]", marker["mpos"]!.ToJsonString());
     }
